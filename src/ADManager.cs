@@ -71,6 +71,25 @@ namespace WelmeTec
         }
 
         /// <summary>
+        /// Binds to DC=vsa with these credentials. Any exception counts as "not authorized", so an
+        /// unreachable server looks the same as a wrong password.
+        /// </summary>
+        public bool IsUserAuthorized(string user, string password)
+        {
+            var result = false;
+            try
+            {
+                var entry = new DirectoryEntry(distinguishedPath, user, password);
+                entry.RefreshCache();
+                result = true;
+            }
+            catch
+            {
+            }
+            return result;
+        }
+
+        /// <summary>
         /// Creates an OU directly under DC=vsa, so that entry must already exist.
         /// </summary>
         public bool CreateOU(string name, string description)

@@ -123,7 +123,7 @@ namespace WelmeTec
             }
             catch (Exception exc)
             {
-                logger.Write("FWManager: Opening firewall port {0}. Operation failed. Reason: {0}", new object[] { exc.Message });
+                logger.Write("FWManager: Opening firewall port {0}. Operation failed. Reason: {1}", new object[] { portNumber, exc.Message });
                 // Rethrown with the message only, which drops the original exception type and
                 // stack trace.
                 throw new Exception(exc.Message);
@@ -171,7 +171,7 @@ namespace WelmeTec
             }
             catch (Exception exc)
             {
-                logger.Write("FWManager: Closing firewall port {0}. Operation failed. Reason: {0}", new object[] { exc.Message });
+                logger.Write("FWManager: Closing firewall port {0}. Operation failed. Reason: {1}", new object[] { portNumber, exc.Message });
                 throw new Exception(exc.Message);
             }
             logger.Write("FWManager: Firewall port {0} closed.", new object[] { portNumber });
