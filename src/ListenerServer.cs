@@ -18,8 +18,8 @@ namespace WelmeTec
         private HttpListener listener;
 
         /// <summary>
-        /// Blocks until Stop. Nothing is read here before the service starts, since NV4VService
-        /// creates this class long before.
+        /// Blocks until Stop. The settings are read here, not in a constructor: NV4VService
+        /// creates this class long before the service starts.
         /// </summary>
         public void Start()
         {
