@@ -137,9 +137,10 @@ namespace WelmeTec
                 logger.Write("FWManager: Firewall disabled. Operation skipped", new object[0]);
                 return true;
             }
-            // Closing is skipped unless the port shows up in the legacy open-port list checked by
-            // IsPortOpened.
-            if (IsPortOpened(config.Port))
+            // From NT 6 on, OpenPorts adds a policy rule, which the legacy open-port list checked by
+            // IsPortOpened doesn't show, so the rule is removed by name. The legacy path closes only
+            // a port that shows up in that list.
+            if (IsVistaOrSeven() || IsPortOpened(config.Port))
             {
                 if (IsVistaOrSeven())
                 {
