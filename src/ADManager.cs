@@ -34,7 +34,7 @@ namespace WelmeTec
             try
             {
                 entry = new DirectoryEntry(adPath);
-                entry.AuthenticationType = AuthenticationTypes.FastBind |
+                entry.AuthenticationType = AuthenticationTypes.Secure | AuthenticationTypes.FastBind |
                                            AuthenticationTypes.Delegation;
                 var child = entry.Children.Add(partitionPath, "domainDNS");
                 child.Properties["instanceType"].Value = 5;
