@@ -30,13 +30,13 @@ namespace WelmeTec
         /// </summary>
         public bool CreateDirectoryEntry()
         {
-            DirectoryEntry entry;
+            DirectoryEntry entry = null, child = null;
             try
             {
                 entry = new DirectoryEntry(adPath);
                 entry.AuthenticationType = AuthenticationTypes.Secure | AuthenticationTypes.FastBind |
                                            AuthenticationTypes.Delegation;
-                var child = entry.Children.Add(partitionPath, "domainDNS");
+                child = entry.Children.Add(partitionPath, "domainDNS");
                 child.Properties["instanceType"].Value = 5;
                 child.Properties["description"].Value = description;
                 child.CommitChanges();
@@ -46,6 +46,17 @@ namespace WelmeTec
                 logger.Write("Directory entry creation failed!", new object[0]);
                 logger.Write(e.Message, new object[0]);
                 return false;
+            }
+            finally
+            {
+                if (child != null)
+                {
+                    child.Dispose();
+                }
+                if (entry != null)
+                {
+                    entry.Dispose();
+                }
             }
             return true;
         }
@@ -79,8 +90,10 @@ namespace WelmeTec
             var result = false;
             try
             {
-                var entry = new DirectoryEntry(distinguishedPath, user, password);
-                entry.RefreshCache();
+                using (var entry = new DirectoryEntry(distinguishedPath, user, password))
+                {
+                    entry.RefreshCache();
+                }
                 result = true;
             }
             catch
@@ -94,7 +107,7 @@ namespace WelmeTec
         /// </summary>
         public bool CreateOU(string name, string description)
         {
-            DirectoryEntry dir, ou;
+            DirectoryEntry dir = null, ou = null;
             try
             {
                 dir = new DirectoryEntry(distinguishedPath);
@@ -106,6 +119,10 @@ namespace WelmeTec
             {
                 logger.Write("CreateDalredorOU Error:   Bind failed.", new object[0]);
                 logger.Write("         {0}", new object[] { e.Message });
+                if (dir != null)
+                {
+                    dir.Dispose();
+                }
                 return false;
             }
             try
@@ -119,6 +136,14 @@ namespace WelmeTec
                 logger.Write("CreateDalredorOU Error:   Create failed.", new object[0]);
                 logger.Write("         {0}", new object[] { e.Message });
                 return false;
+            }
+            finally
+            {
+                if (ou != null)
+                {
+                    ou.Dispose();
+                }
+                dir.Dispose();
             }
             return true;
         }
