@@ -53,6 +53,7 @@ namespace WelmeTec
                 {
                     vmwareViewServerInstallPath = value.ToString();
                 }
+                subKey.Close();
             }
         }
 
@@ -127,6 +128,7 @@ namespace WelmeTec
                     {
                     }
                 }
+                subKey.Close();
             }
         }
 
