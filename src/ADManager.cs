@@ -43,8 +43,8 @@ namespace WelmeTec
             }
             catch (Exception e)
             {
-                logger.Write("Directory entry creation failed!", new object[0]);
-                logger.Write(e.Message, new object[0]);
+                logger.Write("Directory entry creation failed!");
+                logger.Write(e.Message);
                 return false;
             }
             finally
@@ -117,8 +117,8 @@ namespace WelmeTec
             }
             catch (Exception e)
             {
-                logger.Write("CreateDalredorOU Error:   Bind failed.", new object[0]);
-                logger.Write("         {0}", new object[] { e.Message });
+                logger.Write("CreateDalredorOU Error:   Bind failed.");
+                logger.Write("         {0}", e.Message);
                 if (dir != null)
                 {
                     dir.Dispose();
@@ -133,8 +133,8 @@ namespace WelmeTec
             }
             catch (Exception e)
             {
-                logger.Write("CreateDalredorOU Error:   Create failed.", new object[0]);
-                logger.Write("         {0}", new object[] { e.Message });
+                logger.Write("CreateDalredorOU Error:   Create failed.");
+                logger.Write("         {0}", e.Message);
                 return false;
             }
             finally
@@ -157,41 +157,41 @@ namespace WelmeTec
         {
             if (!IsDirectoryEntryExist())
             {
-                logger.Write("Directory entry not exist", new object[0]);
-                logger.Write("Creating new directory entry....", new object[0]);
+                logger.Write("Directory entry not exist");
+                logger.Write("Creating new directory entry....");
                 if (CreateDirectoryEntry())
                 {
-                    logger.Write("Dalredor Directory entry created..", new object[0]);
+                    logger.Write("Dalredor Directory entry created..");
                 }
                 else
                 {
                     throw new Exception("Can't create Dalredor Directory Entry");
                 }
-                logger.Write("", new object[0]);
-                logger.Write("Creating new pools OU....", new object[0]);
+                logger.Write("");
+                logger.Write("Creating new pools OU....");
                 if (CreatePoolsOU("DalredorVSA Desktop Pools"))
                 {
-                    logger.Write("Pools OU created..", new object[0]);
+                    logger.Write("Pools OU created..");
                 }
                 else
                 {
                     throw new Exception("Can't create Desktop Pools OU");
                 }
-                logger.Write("", new object[0]);
-                logger.Write("Creating new vCenters OU....", new object[0]);
+                logger.Write("");
+                logger.Write("Creating new vCenters OU....");
                 if (CreateVCentersOU("DalredorVSA vCenters"))
                 {
-                    logger.Write("vCenters OU created..", new object[0]);
+                    logger.Write("vCenters OU created..");
                 }
                 else
                 {
                     throw new Exception("Can't create vCenters OU");
                 }
-                logger.Write("", new object[0]);
+                logger.Write("");
             }
             else
             {
-                logger.Write("Directory entry exist..", new object[0]);
+                logger.Write("Directory entry exist..");
             }
         }
 

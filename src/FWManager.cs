@@ -40,8 +40,8 @@ namespace WelmeTec
             }
             catch (Exception e)
             {
-                logger.Write("FWManager: Can't create Firewall Manager Instance: {0}", new object[] { e.Message });
-                logger.Write("FWManager: Firewall manager service disabled or not installed", new object[0]);
+                logger.Write("FWManager: Can't create Firewall Manager Instance: {0}", e.Message);
+                logger.Write("FWManager: Firewall manager service disabled or not installed");
             }
         }
 
@@ -53,7 +53,7 @@ namespace WelmeTec
         {
             if (!IsFirewallEnabled)
             {
-                logger.Write("FWManager: Test firewall port {0}. Firewall disabled. Operation skipped", new object[] { portNumber });
+                logger.Write("FWManager: Test firewall port {0}. Firewall disabled. Operation skipped", portNumber);
                 return true;
             }
             var profile = fwManager.LocalPolicy.CurrentProfile;
@@ -74,7 +74,7 @@ namespace WelmeTec
         {
             if (!IsFirewallEnabled)
             {
-                logger.Write("FWManager: Opening firewall port {0}. Firewall disabled. Operation skipped", new object[] { config.Port });
+                logger.Write("FWManager: Opening firewall port {0}. Firewall disabled. Operation skipped", config.Port);
                 return true;
             }
             var result = true;
@@ -109,10 +109,10 @@ namespace WelmeTec
             var portClass = Activator.CreateInstance(type) as NetFwTypeLib.INetFwOpenPort;
             if (portClass == null)
             {
-                logger.Write("FWManager: Cant create rule for {0} port", new object[] { config.Port });
+                logger.Write("FWManager: Cant create rule for {0} port", config.Port);
                 return;
             }
-            logger.Write("FWManager: Firewall port's rule created!", new object[0]);
+            logger.Write("FWManager: Firewall port's rule created!");
             portClass.Name = portName;
             portClass.Port = portNumber;
             portClass.Protocol = NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
@@ -123,7 +123,7 @@ namespace WelmeTec
             }
             catch (Exception exc)
             {
-                logger.Write("FWManager: Opening firewall port {0}. Operation failed. Reason: {1}", new object[] { portNumber, exc.Message });
+                logger.Write("FWManager: Opening firewall port {0}. Operation failed. Reason: {1}", portNumber, exc.Message);
                 // Rethrown with the message only, which drops the original exception type and
                 // stack trace.
                 throw new Exception(exc.Message);
@@ -134,7 +134,7 @@ namespace WelmeTec
         {
             if (!IsFirewallEnabled)
             {
-                logger.Write("FWManager: Firewall disabled. Operation skipped", new object[0]);
+                logger.Write("FWManager: Firewall disabled. Operation skipped");
                 return true;
             }
             // From NT 6 on, OpenPorts adds a policy rule, which the legacy open-port list checked by
@@ -153,7 +153,7 @@ namespace WelmeTec
             }
             else
             {
-                logger.Write("FWManager: Closing firewall port {0}. Port already closed. Operation skipped", new object[] { config.Port });
+                logger.Write("FWManager: Closing firewall port {0}. Port already closed. Operation skipped", config.Port);
             }
             return true;
         }
@@ -168,14 +168,14 @@ namespace WelmeTec
             try
             {
                 openPorts.Remove(portNumber, NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP);
-                logger.Write("FWManager: Port {0} succesfully closed", new object[] { portNumber });
+                logger.Write("FWManager: Port {0} succesfully closed", portNumber);
             }
             catch (Exception exc)
             {
-                logger.Write("FWManager: Closing firewall port {0}. Operation failed. Reason: {1}", new object[] { portNumber, exc.Message });
+                logger.Write("FWManager: Closing firewall port {0}. Operation failed. Reason: {1}", portNumber, exc.Message);
                 throw new Exception(exc.Message);
             }
-            logger.Write("FWManager: Firewall port {0} closed.", new object[] { portNumber });
+            logger.Write("FWManager: Firewall port {0} closed.", portNumber);
         }
 
         /// <summary>
@@ -193,11 +193,11 @@ namespace WelmeTec
             {
                 var fwpolc = (NetFwTypeLib.INetFwPolicy2)Activator.CreateInstance(type);
                 fwpolc.Rules.Remove(portName);
-                logger.Write("FWManager: Port {0} succesfully closed", new object[] { portName });
+                logger.Write("FWManager: Port {0} succesfully closed", portName);
             }
             catch
             {
-                logger.Write("FWManager: Can't remove rule from firewall", new object[0]);
+                logger.Write("FWManager: Can't remove rule from firewall");
             }
         }
 
@@ -299,7 +299,7 @@ namespace WelmeTec
             {
                 if (rule.Name.Equals(portName) && rule.LocalPorts.Equals(portNumber.ToString()))
                 {
-                    logger.Write("FWManager: Firewall rule for " + portName + " already exists", new object[0]);
+                    logger.Write("FWManager: Firewall rule for " + portName + " already exists");
                     return;
                 }
             }
@@ -314,7 +314,7 @@ namespace WelmeTec
                 fwRule.InterfaceTypes = "All";
                 fwRule.Enabled = state;
                 fwPolicy2.Rules.Add(fwRule);
-                logger.Write("FWManager: Firewall rule for {0}:{1} {2}", new object[] { portName, portNumber, state ? "activated" : "disabled" });
+                logger.Write("FWManager: Firewall rule for {0}:{1} {2}", portName, portNumber, state ? "activated" : "disabled");
             }
         }
     }

@@ -30,11 +30,11 @@ namespace WelmeTec
             logger.MaxLogFileSizeMB = config.MaxLogFileSizeMB;
             logger.Init();
             logger.Write("ListenerServer: Agent {0} starting on port {1} with {2} threads. View server install path: {3}",
-                         new object[] { config.Version, config.Port, config.ThreadCount, config.VMwareViewServerInstallPath });
+                         config.Version, config.Port, config.ThreadCount, config.VMwareViewServerInstallPath);
             fwManager = new FWManager(config);
             if (!fwManager.OpenPorts())
             {
-                logger.Write("ListenerServer: Can't open firewall port {0}", new object[] { config.Port });
+                logger.Write("ListenerServer: Can't open firewall port {0}", config.Port);
             }
             adManager = new ADManager(logger);
             try
@@ -43,7 +43,7 @@ namespace WelmeTec
             }
             catch (Exception e)
             {
-                logger.Write("ListenerServer: {0}", new object[] { e.Message });
+                logger.Write("ListenerServer: {0}", e.Message);
             }
             try
             {
@@ -56,7 +56,7 @@ namespace WelmeTec
             }
             catch (Exception e)
             {
-                logger.Write("ListenerServer: Can't listen on port {0}: {1}", new object[] { config.Port, e.Message });
+                logger.Write("ListenerServer: Can't listen on port {0}: {1}", config.Port, e.Message);
                 return;
             }
             var threads = new Thread[config.ThreadCount];
@@ -75,7 +75,7 @@ namespace WelmeTec
         {
             listener.Stop();
             fwManager.ClosePorts();
-            logger.Write("ListenerServer: Agent stopped", new object[0]);
+            logger.Write("ListenerServer: Agent stopped");
         }
 
         private void Serve()
@@ -114,12 +114,12 @@ namespace WelmeTec
             }
             catch (AuthorizationException e)
             {
-                logger.Write("ListenerServer: {0}", new object[] { e.Message });
+                logger.Write("ListenerServer: {0}", e.Message);
                 response.StatusCode = 401;
             }
             catch (Exception e)
             {
-                logger.Write("ListenerServer: Request {0} failed: {1}", new object[] { context.Request.Url, e.Message });
+                logger.Write("ListenerServer: Request {0} failed: {1}", context.Request.Url, e.Message);
                 response.StatusCode = 500;
             }
             response.Close();
