@@ -106,20 +106,20 @@ namespace WelmeTec
             // Legacy (pre-NT 6) path: a TCP port opened for every scope on the current profile
             // only.
             var type = Type.GetTypeFromProgID(PROGID_OPEN_PORT);
-            var portClass = Activator.CreateInstance(type) as NetFwTypeLib.INetFwOpenPort;
-            if (portClass == null)
+            var openPort = Activator.CreateInstance(type) as NetFwTypeLib.INetFwOpenPort;
+            if (openPort == null)
             {
                 logger.Write("FWManager: Cant create rule for {0} port", config.Port);
                 return;
             }
             logger.Write("FWManager: Firewall port's rule created!");
-            portClass.Name = portName;
-            portClass.Port = portNumber;
-            portClass.Protocol = NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
-            portClass.Scope = NetFwTypeLib.NET_FW_SCOPE_.NET_FW_SCOPE_ALL;
+            openPort.Name = portName;
+            openPort.Port = portNumber;
+            openPort.Protocol = NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
+            openPort.Scope = NetFwTypeLib.NET_FW_SCOPE_.NET_FW_SCOPE_ALL;
             try
             {
-                fwManager.LocalPolicy.CurrentProfile.GloballyOpenPorts.Add(portClass);
+                fwManager.LocalPolicy.CurrentProfile.GloballyOpenPorts.Add(openPort);
             }
             catch (Exception exc)
             {
@@ -191,8 +191,8 @@ namespace WelmeTec
             }
             try
             {
-                var fwpolc = (NetFwTypeLib.INetFwPolicy2)Activator.CreateInstance(type);
-                fwpolc.Rules.Remove(portName);
+                var fwPolicy2 = (NetFwTypeLib.INetFwPolicy2)Activator.CreateInstance(type);
+                fwPolicy2.Rules.Remove(portName);
                 logger.Write("FWManager: Port {0} succesfully closed", portName);
             }
             catch
@@ -210,17 +210,16 @@ namespace WelmeTec
         {
             get
             {
-                var result = true;
                 var firewallState = false;
                 if (IsFirewallInstalled)
                 {
-                    if (IsVistaOrSeven() == false)
+                    if (!IsVistaOrSeven())
                     {
                         firewallState = fwManager.LocalPolicy.CurrentProfile.FirewallEnabled;
                     }
-                    else if (IsVistaOrSeven() == result)
+                    else
                     {
-                        var fwPolicy2 = getCurrentPolicy();
+                        var fwPolicy2 = GetCurrentPolicy();
                         var currentProfiles = (NetFwTypeLib.NET_FW_PROFILE_TYPE2_)fwPolicy2.CurrentProfileTypes;
                         foreach (var profile in types)
                         {
@@ -231,7 +230,6 @@ namespace WelmeTec
                                 firewallState = fwPolicy2.get_FirewallEnabled(profile);
                                 if (!firewallState)
                                 {
-                                    firewallState = false;
                                     break;
                                 }
                             }
@@ -260,21 +258,17 @@ namespace WelmeTec
         /// </summary>
         public bool IsVistaOrSeven()
         {
-            var osInfo = Environment.OSVersion;
-            var versionMajor = osInfo.Version.Major;
-            if (versionMajor < 6)
+            if (Environment.OSVersion.Version.Major < 6)
             {
                 return false;
             }
             return true;
         }
 
-        private NetFwTypeLib.INetFwPolicy2 getCurrentPolicy()
+        private NetFwTypeLib.INetFwPolicy2 GetCurrentPolicy()
         {
-            NetFwTypeLib.INetFwPolicy2 fwPolicy2;
             var type = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
-            fwPolicy2 = (NetFwTypeLib.INetFwPolicy2)Activator.CreateInstance(type);
-            return fwPolicy2;
+            return (NetFwTypeLib.INetFwPolicy2)Activator.CreateInstance(type);
         }
 
         public void SetPortsStateVista7(bool state)
