@@ -15,7 +15,7 @@ namespace WelmeTec
         private readonly string partitionPath = "DC=vsa";
         private readonly string description = "DalredorVSA Directory Entry";
         private readonly string poolsOUPath = "LDAP://localhost:389/OU=pools,DC=vsa,DC=Dalredor,DC=int";
-        private readonly string vcentersOUpath = "LDAP://localhost:389/OU=vcenters,DC=vsa,DC=Dalredor,DC=int";
+        private readonly string vcentersOUPath = "LDAP://localhost:389/OU=vcenters,DC=vsa,DC=Dalredor,DC=int";
         private readonly string poolsOUName = "OU=pools";
         private readonly string vcentersOUName = "OU=vcenters";
 
@@ -67,18 +67,14 @@ namespace WelmeTec
         /// </summary>
         public bool IsLDAPObjectExist(string path)
         {
-            var result = false;
             try
             {
-                if (DirectoryEntry.Exists(path))
-                {
-                    result = true;
-                }
+                return DirectoryEntry.Exists(path);
             }
             catch
             {
+                return false;
             }
-            return result;
         }
 
         /// <summary>
@@ -87,19 +83,18 @@ namespace WelmeTec
         /// </summary>
         public bool IsUserAuthorized(string user, string password)
         {
-            var result = false;
             try
             {
                 using (var entry = new DirectoryEntry(distinguishedPath, user, password))
                 {
                     entry.RefreshCache();
                 }
-                result = true;
+                return true;
             }
             catch
             {
+                return false;
             }
-            return result;
         }
 
         /// <summary>
@@ -207,7 +202,7 @@ namespace WelmeTec
 
         public bool IsVCentersOUExist()
         {
-            return IsLDAPObjectExist(vcentersOUpath);
+            return IsLDAPObjectExist(vcentersOUPath);
         }
 
         public bool CreatePoolsOU(string description)
