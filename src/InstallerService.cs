@@ -56,8 +56,7 @@ namespace WelmeTec
         {
             // The null command line means the installers get no extra options. UseNewContext gives
             // each run its own install context.
-            var installer = new AssemblyInstaller(serviceType.Assembly, null) {UseNewContext = true};
-            return installer;
+            return new AssemblyInstaller(serviceType.Assembly, null) {UseNewContext = true};
         }
 
         /// <summary>
@@ -69,34 +68,27 @@ namespace WelmeTec
             {
                 UninstallService();
             }
-            try
+            using (var installer = GetInstaller())
             {
-                using (var installer = GetInstaller())
+                IDictionary state = new Hashtable();
+                try
                 {
-                    IDictionary state = new Hashtable();
+                    installer.Install(state);
+                    installer.Commit(state);
+                }
+                catch
+                {
                     try
                     {
-                        installer.Install(state);
-                        installer.Commit(state);
+                        // Rollback errors are swallowed so that the original install exception
+                        // is the one rethrown.
+                        installer.Rollback(state);
                     }
                     catch
                     {
-                        try
-                        {
-                            // Rollback errors are swallowed so that the original install exception
-                            // is the one rethrown.
-                            installer.Rollback(state);
-                        }
-                        catch
-                        {
-                        }
-                        throw;
                     }
+                    throw;
                 }
-            }
-            catch
-            {
-                throw;
             }
         }
 
@@ -110,24 +102,10 @@ namespace WelmeTec
             {
                 return;
             }
-            try
+            using (var installer = GetInstaller())
             {
-                using (var installer = GetInstaller())
-                {
-                    IDictionary state = new Hashtable();
-                    try
-                    {
-                        installer.Uninstall(state);
-                    }
-                    catch
-                    {
-                        throw;
-                    }
-                }
-            }
-            catch
-            {
-                throw;
+                IDictionary state = new Hashtable();
+                installer.Uninstall(state);
             }
         }
 
@@ -139,19 +117,12 @@ namespace WelmeTec
             }
             using (var serviceController = new ServiceController(serviceName))
             {
-                try
+                if (serviceController.Status != ServiceControllerStatus.Running)
                 {
-                    if (serviceController.Status != ServiceControllerStatus.Running)
-                    {
-                        serviceController.Start();
-                        // Waits at most 10 seconds. If the service is not running by then,
-                        // WaitForStatus throws a TimeoutException.
-                        serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
-                    }
-                }
-                catch
-                {
-                    throw;
+                    serviceController.Start();
+                    // Waits at most 10 seconds. If the service is not running by then,
+                    // WaitForStatus throws a TimeoutException.
+                    serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
                 }
             }
         }
@@ -164,19 +135,12 @@ namespace WelmeTec
             }
             using (var serviceController = new ServiceController(serviceName))
             {
-                try
+                if (serviceController.Status != ServiceControllerStatus.Stopped)
                 {
-                    if (serviceController.Status != ServiceControllerStatus.Stopped)
-                    {
-                        serviceController.Stop();
-                        // Waits at most 10 seconds for Stopped. A timeout throws, and
-                        // UninstallService is then never reached from Program.
-                        serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
-                    }
-                }
-                catch
-                {
-                    throw;
+                    serviceController.Stop();
+                    // Waits at most 10 seconds for Stopped. A timeout throws, and
+                    // UninstallService is then never reached from Program.
+                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
                 }
             }
         }
