@@ -33,9 +33,7 @@ namespace WelmeTec
             GetRegistryValues(@"SOFTWARE\Dalredor");
             GetRegistryValues(@"SOFTWARE\WOW6432Node\Dalredor");
             GetViewRegValues(@"SOFTWARE\VMware, Inc.\VMware VDM");
-            var assembly = Assembly.GetExecutingAssembly();
-            var assemblyName = assembly.GetName();
-            version = assemblyName.Version.ToString();
+            version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
 
         public static AgentConfig Instance
