@@ -198,9 +198,8 @@ namespace WelmeTec
                 {
                     RotateLogs();
                 }
-                var date = DateTime.Now;
                 // "/" in the format is replaced by the current culture's date separator.
-                var sDate = string.Format("{0:dd/MM/yyyy HH:mm:ss}", date);
+                var sDate = string.Format("{0:dd/MM/yyyy HH:mm:ss}", DateTime.Now);
                 var tab = new string('\t', indent);
                 var msgType = "";
                 // One level applies to every line. It is a global prefix, not a per-message
@@ -255,8 +254,7 @@ namespace WelmeTec
                 var fi = new FileInfo(fullName);
                 using (var writer = fi.CreateText())
                 {
-                    var date = DateTime.Now;
-                    var sDate = string.Format("{0:dd/MM/yyyy HH:mm:ss}", date);
+                    var sDate = string.Format("{0:dd/MM/yyyy HH:mm:ss}", DateTime.Now);
                     writer.WriteLine(sDate + " ERROR: " + msg);
                     writer.Flush();
                 }
