@@ -83,9 +83,9 @@ namespace WelmeTec
         private void InitializeComponent()
         {
             eventLog1 = new EventLog();
-            ((ISupportInitialize)eventLog1).BeginInit();
+            eventLog1.BeginInit();
             ServiceName = "BranoZo";
-            ((ISupportInitialize)eventLog1).EndInit();
+            eventLog1.EndInit();
         }
     }
 }
